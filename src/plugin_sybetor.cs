@@ -821,6 +821,7 @@ namespace plugins
         {
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.ServerCertificateValidationCallback = ValidaCertificado;
 
             if (url.ToLower().StartsWith("https"))
             {
