@@ -29,9 +29,11 @@ namespace nfsecomum
     /// </summary>
     public static class Log
     {
+        private static readonly object arquivo = new object();
+
         public static void WriteLine(string linha)
         {
-            File.AppendAllText("integrador_nfse.log", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " " + linha + Environment.NewLine);
+            lock (arquivo) File.AppendAllText("integrador_nfse.log", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " " + linha + Environment.NewLine);
         }
     }
 
