@@ -77,10 +77,12 @@ public class ServicoIssmapTests : IDisposable
     }
 
     [Fact]
-    public void ReenvioDoMesmoRpsRespondeOCodigoDoServicoComSuaMensagem()
+    public void EnvioRecusadoRespondeOCodigoDoServicoComSuaMensagem()
     {
-        Envia(null);
+        // prestador sem chave no configurador: nada decifra no serviço
+        Assert.Contains("<Codigo>102</Codigo>", Envia(envio => envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item = "99999999000199"));
 
+        Envia(null);
         Assert.Contains("<MensagemRetorno><Codigo>105</Codigo><Mensagem>RPS já enviado por este prestador</Mensagem>", Envia(null));
     }
 
