@@ -104,11 +104,11 @@ namespace issmap
             if (string.IsNullOrEmpty(numero)) return Resposta("104");
             if (!enviados.Add(prestador + "/" + numero)) return Resposta("105");
 
-            string codigoVerifica = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 8);
+            string codigoVerifica = Cifra(RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 8));
             Define(rps, "numeroNfse", Cifra((++ultimoNumeroNfse).ToString()));
-            Define(rps, "codigoVerifica", Cifra(codigoVerifica));
+            Define(rps, "codigoVerifica", codigoVerifica);
             guardados[codigoISSMAP + "/" + prestador + "/" + tomador + "/" + numero] = rps;
-            return "<retorno><resposta>100</resposta><codigoVerifica>" + Cifra(codigoVerifica) + "</codigoVerifica></retorno>";
+            return "<retorno><resposta>100</resposta><codigoVerifica>" + codigoVerifica + "</codigoVerifica></retorno>";
         }
 
         private static string Resposta(string codigo)
