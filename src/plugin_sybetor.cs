@@ -445,10 +445,10 @@ namespace plugins
                 url = url.Replace("novo/", "");
                 url = url + "consulta/" + codIssMap + "/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "/" + CnpjCpj_Tomador + "/" + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
                 Log.WriteLine("URL_ALTERADO:" + url);
-                cStrXmlResposta = Transmite(url, certificado, "GET", "");
-                Log.WriteLine("RESPOSTA\r\n" + cStrXmlResposta);
                 try
                 {
+                    cStrXmlResposta = Transmite(url, certificado, "GET", "");
+                    Log.WriteLine("RESPOSTA\r\n" + cStrXmlResposta);
                     XmlDocument cStrXmlRespostaXml = new XmlDocument();
                     XmlNodeList cStrXmlRespostaNode = null;
 
@@ -661,11 +661,11 @@ namespace plugins
             retorno.valorBaseCalculo = base_calculo.ToString().Replace(",", ".");
             retorno.valorNota = retorno.valorBaseCalculo;
             retorno.aliquota = Valor.Aliquota.ToString().Replace(",", ".");
-            retorno.porcentagemCOFINS = ((Valor.ValorCofins / base_calculo) * 100).ToString("0.00").Replace(",", ".");
-            retorno.porcentagemCSLL = ((Valor.ValorCsll / base_calculo) * 100).ToString("0.00").Replace(",", ".");
-            retorno.porcentagemINSS = ((Valor.ValorInss / base_calculo) * 100).ToString("0.00").Replace(",", ".");
-            retorno.porcentagemIRRF = ((Valor.ValorIr / base_calculo) * 100).ToString("0.00").Replace(",", ".");
-            retorno.porcentagemPIS = ((Valor.ValorPis / base_calculo) * 100).ToString("0.00").Replace(",", ".");
+            retorno.porcentagemCOFINS = (base_calculo == 0 ? 0 : (Valor.ValorCofins / base_calculo) * 100).ToString("0.00").Replace(",", ".");
+            retorno.porcentagemCSLL = (base_calculo == 0 ? 0 : (Valor.ValorCsll / base_calculo) * 100).ToString("0.00").Replace(",", ".");
+            retorno.porcentagemINSS = (base_calculo == 0 ? 0 : (Valor.ValorInss / base_calculo) * 100).ToString("0.00").Replace(",", ".");
+            retorno.porcentagemIRRF = (base_calculo == 0 ? 0 : (Valor.ValorIr / base_calculo) * 100).ToString("0.00").Replace(",", ".");
+            retorno.porcentagemPIS = (base_calculo == 0 ? 0 : (Valor.ValorPis / base_calculo) * 100).ToString("0.00").Replace(",", ".");
             retorno.porcentagemOutros = "0.00";
             retorno.valorCOFINS = Valor.ValorCofins.ToString("0000000000000.00").Replace(",", ".");
             retorno.valorCSLL = Valor.ValorCsll.ToString("0000000000000.00").Replace(",", ".");
@@ -747,6 +747,7 @@ namespace plugins
                 Log.WriteLine("Passou aqui dir: " + caminho);
                 Log.WriteLine("Passou aqui chave_nfse: " + chave_lote);
                 cpf_cnpj_tomador = oReader.ReadLine();
+                oReader.Close();
             }
             catch(Exception error)
             {
@@ -760,6 +761,7 @@ namespace plugins
                         "</MensagemRetorno>" +
                         "</ListaMensagemRetorno>" +
                         "</CancelarNfseResposta>";
+                return str_envio;
             }
             //Credenciais
             if (envio.Credenciais != null)
@@ -861,7 +863,7 @@ namespace plugins
             {
                 String[] campos = line.Split('|');
                 if (campos.Length < 2) continue;
-                if (campos[0].Trim() == codigoDeErro) return campos[1];
+                if (campos[0].Trim() == codigoDeErro) { oReader.Close(); return campos[1]; }
             }
             oReader.Close();
             return "Código de Erro não encotrado na lista de Erros da Prefeitura";
@@ -964,7 +966,7 @@ namespace plugins
                 conteudoArquivo = oReader.ReadLine();
                 oReader.Close();
                 string[] campos = conteudoArquivo.Split('.');
-                if (!String.IsNullOrEmpty(campos[2])) codVerificacao = campos[2].Trim();
+                if (campos.Length > 2 && !String.IsNullOrEmpty(campos[2])) codVerificacao = campos[2].Trim();
                 else codVerificacao = codigoVerificaDesc;                
             }
             catch
