@@ -931,8 +931,7 @@ namespace plugins
         {
             if (texto != null && !texto.Equals(""))
             {
-                String github = CriptografaAES.Descifra_Mensagem(chave, texto.Trim());
-                texto = github;
+                texto = CriptografaAES.Descifra_Mensagem(chave, texto.Trim());
             }
             return texto;
         }
