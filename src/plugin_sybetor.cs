@@ -252,11 +252,11 @@ namespace plugins
              * Carrega o Código da Cidade no ISSMAP ao invés do IBGE
              ***************************************************/
             // Busca o código no ISSMAP a partir da pesquisa do código do IBGE
-            string codIbge = Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio.ToString().Trim());
+            string codIssMap = Municipio.Pesquisa(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio.ToString().Trim());
 
             string chave_nfse = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
             string tomador = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-            url = url + "enviar/" + codIbge;
+            url = url + "enviar/" + codIssMap;
 
             Log.WriteLine("URL_ALTERADO:" + url);
             xmlResposta = Transmite(url, certificado, "POST", XmlSerializado);
@@ -277,11 +277,11 @@ namespace plugins
                     codigoVerificacao = Descrip_Campo(chave, codigoVerificacao);
                 }
 
-                GravaArquivo(codIbge + "." + tomador + "." + codigoVerificacao, chave_nfse);
+                GravaArquivo(codIssMap + "." + tomador + "." + codigoVerificacao, chave_nfse);
 
                 if (nd1 != null && nd1.Count > 0 && nd1[0].InnerText.Equals("100"))
                 {
-                    String protocolo = codIbge + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
+                    String protocolo = codIssMap + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
                     String numeroLote = envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
                     String data = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
