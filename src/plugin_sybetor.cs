@@ -209,7 +209,7 @@ namespace plugins
         {
             Log.WriteLine("plugin_sybetor BeltaroEnviarLoteRps v8 09/12/2024");
             string xmlResposta;
-            XmlDocument cStrXmlResposta;
+            XmlDocument cStrXmlRespostaXml;
             Municipio.Carrega();
 
             /***************************************************
@@ -261,25 +261,25 @@ namespace plugins
             Log.WriteLine("URL_ALTERADO:" + url);
             xmlResposta = Transmite(url, certificado, "POST", XmlSerializado);
             Log.WriteLine("RESPOSTA\r\n" + xmlResposta);
-            cStrXmlResposta = new XmlDocument();
-            XmlNodeList nd1 = null;
-            XmlNodeList nd2 = null;
+            cStrXmlRespostaXml = new XmlDocument();
+            XmlNodeList ndResposta = null;
+            XmlNodeList ndCodigoVerifica = null;
             String codigoVerificacao = "";
             try
             {
-                cStrXmlResposta.LoadXml(xmlResposta);
-                nd1 = cStrXmlResposta.GetElementsByTagName("resposta", "*");
-                nd2 = cStrXmlResposta.GetElementsByTagName("codigoVerifica", "*");
-                if (nd2 != null && nd2.Count > 0)
+                cStrXmlRespostaXml.LoadXml(xmlResposta);
+                ndResposta = cStrXmlRespostaXml.GetElementsByTagName("resposta", "*");
+                ndCodigoVerifica = cStrXmlRespostaXml.GetElementsByTagName("codigoVerifica", "*");
+                if (ndCodigoVerifica != null && ndCodigoVerifica.Count > 0)
                 {
                     string chave = Funcoes.FunGenericas.BuscaChaveConfigurador(envio);
-                    codigoVerificacao = nd2[0].InnerText;
+                    codigoVerificacao = ndCodigoVerifica[0].InnerText;
                     codigoVerificacao = Descrip_Campo(chave, codigoVerificacao);
                 }
 
                 GravaArquivo(codIssMap + "." + tomador + "." + codigoVerificacao, chave_nfse);
 
-                if (nd1 != null && nd1.Count > 0 && nd1[0].InnerText.Equals("100"))
+                if (ndResposta != null && ndResposta.Count > 0 && ndResposta[0].InnerText.Equals("100"))
                 {
                     String protocolo = codIssMap + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
                     String numeroLote = envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
@@ -292,12 +292,12 @@ namespace plugins
                         "<Protocolo>" + protocolo + "</Protocolo>" +
                         "</EnviarLoteRpsResposta>";
                 }
-                else if (nd1 != null && nd1.Count > 0)
+                else if (ndResposta != null && ndResposta.Count > 0)
                 {
                     string msg = "";
                     msg = msg + "<MensagemRetorno>" +
-                        "<Codigo>" + nd1[0].InnerText + "</Codigo>" +
-                        "<Mensagem>" + retornaMsgErro(nd1[0].InnerText.Trim()) + "</Mensagem>" +
+                        "<Codigo>" + ndResposta[0].InnerText + "</Codigo>" +
+                        "<Mensagem>" + retornaMsgErro(ndResposta[0].InnerText.Trim()) + "</Mensagem>" +
                         "</MensagemRetorno>";
                     resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                         "<ListaMensagemRetorno>" + msg + "</ListaMensagemRetorno>" +
