@@ -345,15 +345,15 @@ namespace plugins
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_sybetor BeltaroConsultarLoteRps v8 09/12/2024");
-            string codIssMap = "", numero = "", CnpjCpj_Tomador = "", serie = "";
-            QuerbraProtocolo(envio.ConsultarLoteRpsEnvio.Protocolo, ref codIssMap, ref CnpjCpj_Tomador, ref numero, ref serie);
+            string codIssMap = "", numero = "", CnpjCpf_Tomador = "", serie = "";
+            QuebraProtocolo(envio.ConsultarLoteRpsEnvio.Protocolo, ref codIssMap, ref CnpjCpf_Tomador, ref numero, ref serie);
             url = url.Replace("teste/", "");
             url = url.Replace("novo/", "");
             String cStrXmlResposta;
             XmlDocument cStrXmlRespostaXml;
             XmlNodeList cStrXmlRespostaNode;
 
-            url = url + "consulta/" + codIssMap + "/" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "/" + CnpjCpj_Tomador + "/" + numero;
+            url = url + "consulta/" + codIssMap + "/" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "/" + CnpjCpf_Tomador + "/" + numero;
             Log.WriteLine("URL_ALTERADO:" + url);
             cStrXmlResposta = Transmite(url, certificado, "GET", "");
             Log.WriteLine("RESPOSTA\r\n" + cStrXmlResposta);
@@ -374,10 +374,10 @@ namespace plugins
                     }
                     string arquivoNumero = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + numero;
                     StreamWriter oWriter = new StreamWriter(pasta + arquivoNumero);
-                    oWriter.WriteLine(CnpjCpj_Tomador);
+                    oWriter.WriteLine(CnpjCpf_Tomador);
                     oWriter.Close();
                     string chave_nfse = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + serie.Trim() + "." + numero;
-                    GravaArquivo(codIssMap + "." + CnpjCpj_Tomador, chave_nfse);
+                    GravaArquivo(codIssMap + "." + CnpjCpf_Tomador, chave_nfse);
 
                     resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                         "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -431,7 +431,7 @@ namespace plugins
             Log.WriteLine("plugin_sybetor BeltaroConsultarNfseRps v8 09/12/2024");
             string chave_lote = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
             string cStrXmlResposta;
-            string CnpjCpj_Tomador = "", codIssMap = "";
+            string CnpjCpf_Tomador = "", codIssMap = "";
             string conteudoArquivo = "";
             try
             {
@@ -440,10 +440,10 @@ namespace plugins
                 oReader.Close();
                 string[] campos = conteudoArquivo.Split('.');
                 if (campos[0] != null) codIssMap = campos[0].Trim();
-                if (campos[1] != null) CnpjCpj_Tomador = campos[1].Trim();
+                if (campos[1] != null) CnpjCpf_Tomador = campos[1].Trim();
                 url = url.Replace("teste/", "");
                 url = url.Replace("novo/", "");
-                url = url + "consulta/" + codIssMap + "/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "/" + CnpjCpj_Tomador + "/" + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
+                url = url + "consulta/" + codIssMap + "/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "/" + CnpjCpf_Tomador + "/" + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
                 Log.WriteLine("URL_ALTERADO:" + url);
                 try
                 {
@@ -873,12 +873,12 @@ namespace plugins
         /// Antes de consultar tem que quebrar o protocolo do Lote no ISSMAP
         /// </summary>
         /// <param name="protocolo"></param>
-        public static void QuerbraProtocolo(string protocolo, ref string codIssMap, ref string CnpjCpj_Tomador, ref string numero, ref string serie)
+        public static void QuebraProtocolo(string protocolo, ref string codIssMap, ref string CnpjCpf_Tomador, ref string numero, ref string serie)
         {
             string prot = protocolo.Replace("/", ".");
             string[] campos = prot.Split('.');
             if (campos[0] != null) codIssMap = campos[0].Trim();
-            if (campos[1] != null) CnpjCpj_Tomador = campos[1].Trim();
+            if (campos[1] != null) CnpjCpf_Tomador = campos[1].Trim();
             if (campos[2] != null) serie = campos[2].PadRight(5, ' ');
             if (campos[3] != null) numero = campos[3].Trim();
         }
