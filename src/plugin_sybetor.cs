@@ -207,7 +207,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato EnviarLoteRpsResposta</param>
         public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroEnviarLoteRps v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroEnviarLoteRps " + VERSAO);
             string xmlResposta;
             XmlDocument cStrXmlRespostaXml;
             Municipio.Carrega();
@@ -331,7 +331,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato EnviarLoteRpsResposta</param>
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroEnviarLoteRpsSincrono v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroEnviarLoteRpsSincrono " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
@@ -344,7 +344,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato ConsultarLoteRpsResposta</param>
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroConsultarLoteRps v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroConsultarLoteRps " + VERSAO);
             string codIssMap = "", numero = "", CnpjCpf_Tomador = "", serie = "";
             QuebraProtocolo(envio.ConsultarLoteRpsEnvio.Protocolo, ref codIssMap, ref CnpjCpf_Tomador, ref numero, ref serie);
             url = url.Replace("teste/", "");
@@ -428,7 +428,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato ConsultarNfseRpsResposta</param>
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroConsultarNfseRps v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroConsultarNfseRps " + VERSAO);
             string chave_lote = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero;
             string cStrXmlResposta;
             string CnpjCpf_Tomador = "", codIssMap = "";
@@ -513,7 +513,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato ConsultarNfseFaixaResposta</param>
         public void BeltaroConsultarNfse(BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroConsultarNfse v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroConsultarNfse " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("ConsultarNfseFaixa");
         }
 
@@ -526,7 +526,7 @@ namespace plugins
         /// <param name="resposta">Resposta no formato CancelarNfseResposta</param>
         public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_sybetor BeltaroCancelarNfse v8 09/12/2024");
+            Log.WriteLine("plugin_sybetor BeltaroCancelarNfse " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("CancelarNfse");
         }
 
