@@ -716,8 +716,6 @@ namespace plugins
                             retorno.cidadeTomador = envio.ComplementoRps[i].NomeMunicipioTomador;
                         }
             }
-            int codPrestador = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-            int codServico = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
             retorno.localExecucao = envioServico.CodigoMunicipio + "";
             return retorno;
         }
