@@ -942,8 +942,8 @@ namespace plugins
         public static string MontaCompNfse(string respPrefeitura, string cnpj, string serieRps)
         {
             Stream fs = new MemoryStream(512000);
-            byte[] streamXmlResposta2 = System.Text.Encoding.UTF8.GetBytes(respPrefeitura);
-            fs.Write(streamXmlResposta2, 0, streamXmlResposta2.Length);
+            byte[] bytesXmlResposta = System.Text.Encoding.UTF8.GetBytes(respPrefeitura);
+            fs.Write(bytesXmlResposta, 0, bytesXmlResposta.Length);
             fs.Seek(0, SeekOrigin.Begin);
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(rps));
             rps resp = (rps)xmlSerializer.Deserialize(fs);
