@@ -294,8 +294,7 @@ namespace plugins
                 }
                 else if (ndResposta != null && ndResposta.Count > 0)
                 {
-                    string msg = "";
-                    msg = msg + "<MensagemRetorno>" +
+                    string msg = "<MensagemRetorno>" +
                         "<Codigo>" + ndResposta[0].InnerText + "</Codigo>" +
                         "<Mensagem>" + retornaMsgErro(ndResposta[0].InnerText.Trim()) + "</Mensagem>" +
                         "</MensagemRetorno>";
@@ -387,8 +386,7 @@ namespace plugins
                 }
                 else
                 {
-                    string msg = "";
-                    msg = msg +
+                    string msg =
                         "<MensagemRetorno>" +
                         "<Codigo>E99</Codigo>" +
                         "<Mensagem>RPS não encontrado na base de dados da prefeitura!</Mensagem>" +
@@ -464,8 +462,7 @@ namespace plugins
                     }
                     else
                     {
-                        string msg = "";
-                        msg = msg + "<MensagemRetorno>" +
+                        string msg = "<MensagemRetorno>" +
                             "<Codigo>E99</Codigo>" +
                             "<Mensagem>RPS não encontrado na base de dados da prefeitura!</Mensagem>" +
                             "<Correcao>Consute um novo RPS ou realize o envio desse RPS para a prefitura!</Correcao>" +
@@ -537,9 +534,8 @@ namespace plugins
         /// <param name="envio">Envio do integrador</param>
         static private void Cifra_DadosXml(ref rps envioPlugin, BeltaroEnviarLoteRpsEnvio envio)
         {
-            string chave = "";
             //Busca a chave através do Configurador
-            chave = Funcoes.FunGenericas.BuscaChaveConfigurador(envio);
+            string chave = Funcoes.FunGenericas.BuscaChaveConfigurador(envio);
             if (chave.Equals("")) Log.WriteLine("Chave do configurador não encontrada.");
             //Cifra todos os dados do RPS - TODOS OS CAMPOS!!!
             Funcoes.FunGenericas.Crip(chave, ref envioPlugin.cpfCnpjPrestador);
@@ -598,9 +594,8 @@ namespace plugins
         /// <param name="cnpj">CNPJ do prestador</param>
         static private void Descifra_DadosXml(ref rps respostaPlugin, string cnpj)
         {
-            string chave = "";
             //Busca a chave através do XML
-            chave = Funcoes.FunGenericas.CarregaTagIntegrador_nfse(cnpj, "chave");
+            string chave = Funcoes.FunGenericas.CarregaTagIntegrador_nfse(cnpj, "chave");
             if (chave.Equals("")) Log.WriteLine("Chave do configurador não encontrada.");
             Funcoes.FunGenericas.Descrip(chave, ref respostaPlugin.dataHoraEmissao);
             Funcoes.FunGenericas.Descrip(chave, ref respostaPlugin.numero);
